@@ -123,18 +123,19 @@ namespace Galnedex {
 
             // FileMode.Create overwrites a report made in the same minute, because the stamp only
             // has minute precision.
-            using (var fs = new FileStream(zipPath, FileMode.Create))
-            using (var zip = new ZipArchive(fs, ZipArchiveMode.Create)) {
-                foreach (var kv in files) {
-                    var safe = Redact(kv.Value, secrets);
-                    // If a secret is still present after redaction, the whole report is aborted.
-                    // The throw leaves a partial zip on the desktop, since the file already
-                    // exists.
-                    foreach (var s in secrets) if (safe.Contains(s)) throw new InvalidOperationException("redaccion fallida, informe no creado");
-                    var e = zip.CreateEntry(kv.Key);
-                    using (var w = new StreamWriter(e.Open(), new UTF8Encoding(false))) w.Write(safe);
+            try {
+                using (var fs = new FileStream(zipPath, FileMode.Create))
+                using (var zip = new ZipArchive(fs, ZipArchiveMode.Create)) {
+                    foreach (var kv in files) {
+                        var safe = Redact(kv.Value, secrets);
+                        // If a secret is still present after redaction, the whole report is aborted
+                        // and the partial zip is deleted below.
+                        foreach (var s in secrets) if (safe.Contains(s)) throw new InvalidOperationException("redaccion fallida, informe no creado");
+                        var e = zip.CreateEntry(kv.Key);
+                        using (var w = new StreamWriter(e.Open(), new UTF8Encoding(false))) w.Write(safe);
+                    }
                 }
-            }
+            } catch { File.Delete(zipPath); throw; }
             Log.W("report written " + Path.GetFileName(zipPath));
             return zipPath;
         }

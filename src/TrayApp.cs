@@ -22,7 +22,7 @@ namespace Galnedex {
         private readonly Timer status;
         private readonly ToolStripMenuItem autostartItem;
         private bool quitting;
-        private string lastInformeReq = "";
+        private string lastInformeReq;   // null until the first poll has read the stored request
 
         public TrayApp(bool openWindow, string afterUpdate) {
             // Falls back to a new WinForms context when there is no current one, so that Post
@@ -121,8 +121,10 @@ namespace Galnedex {
                 var informe = Json.Get(r, "Result", "informe");
                 string req = informe == null ? "" : Convert.ToString(informe);
                 // The panel requests a report by changing the stored value. Only a new value
-                // triggers a report, so the repeating poll does not make one every 3 s.
-                if (req != "" && req != lastInformeReq) { lastInformeReq = req; MakeReport(false); }
+                // triggers a report, so the repeating poll does not make one every 3 s. The value
+                // found by the first poll was left by an earlier run, which has handled it.
+                if (lastInformeReq == null) lastInformeReq = req;
+                else if (req != "" && req != lastInformeReq) { lastInformeReq = req; MakeReport(false); }
             } catch { }
         }
 

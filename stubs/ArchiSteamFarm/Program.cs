@@ -2,6 +2,7 @@
 // nothing: it reads config/ASF.json and config/IPC.config from its folder, listens at the URL
 // IPC.config gives, refuses API calls whose Authentication header is not IPCPassword, and serves
 // the IPC calls that Galnedex and its panel make, plus static files from www/. It logs to log.txt.
+// Like the engine, it keeps what is stored under /Api/Storage across restarts (config/ASF.db).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +13,8 @@ using System.Web.Script.Serialization;
 static class Program {
     static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
     static readonly JavaScriptSerializer js = new JavaScriptSerializer();
-    static readonly Dictionary<string, object> storage = new Dictionary<string, object>();
+    static readonly string db = Path.Combine(dir, "config", "ASF.db");
+    static readonly Dictionary<string, object> storage = File.Exists(db) ? (Dictionary<string, object>)js.DeserializeObject(File.ReadAllText(db)) : new Dictionary<string, object>();
 
     static int Main() {
         var asf = (Dictionary<string, object>)js.DeserializeObject(File.ReadAllText(Path.Combine(dir, "config", "ASF.json")));
@@ -59,7 +61,8 @@ static class Program {
             else Send(c, 200, new Dictionary<string, object> { { parts[3], new Dictionary<string, object> { { "BotName", parts[3] }, { "KeepRunning", false }, { "BotConfig", js.DeserializeObject(File.ReadAllText(file)) } } } }, "OK");
         } else if (parts.Length == 4 && parts[2] == "Storage") {
             object v = null;
-            if (get) storage.TryGetValue(parts[3], out v); else storage[parts[3]] = js.DeserializeObject(body);
+            if (get) storage.TryGetValue(parts[3], out v);
+            else { storage[parts[3]] = js.DeserializeObject(body); File.WriteAllText(db, js.Serialize(storage)); }
             Send(c, 200, v, "OK");
         } else Send(c, 404, null, "Not found");
         return false;
