@@ -83,6 +83,7 @@ namespace Galnedex {
                 // failure, so the window and toasts still appear.
                 bool ok = asf.WaitHealthy(120);
                 Log.W("asf healthy " + ok);
+                PollRequests();   // the first poll, before the window can ask for a report
                 WriteStatus();
                 if (!ok) Toast("Las abejitas tardan en despertar. Si no se abre en un minuto, mira «¿Va todo bien?».");
                 if (openWindow) Post(() => OpenWindow());

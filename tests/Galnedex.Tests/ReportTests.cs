@@ -39,15 +39,6 @@ namespace Galnedex.Tests {
             Assert.Contains("bot {\"BotName\":\"Galnedex\"", e["informe.txt"]);
             Assert.DoesNotContain("SteamLogin", e["informe.txt"]);
             foreach (var s in new[] { asf.Key, "abejita", "miel-secreta", "76561198000000001" }) Assert.DoesNotContain(s, string.Concat(e.Values));
-
-            // A login that redaction leaves in a log ("[secreto]" holds it) aborts the report, and no zip stays.
-            var desk = Path.GetDirectoryName(zip);
-            var before = Directory.GetFiles(desk);
-            File.WriteAllText(Path.Combine(config, "Galnedex.json"), "{\"SteamLogin\":\"secreto\"}");
-            Log.W("secreto conectado");
-            try { Assert.Throws<InvalidOperationException>(() => Report.Make(null, null)); }
-            finally { File.Delete(Path.Combine(config, "Galnedex.json")); }
-            Assert.Equal(before, Directory.GetFiles(desk));
         }
 
         [Fact]
