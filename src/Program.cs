@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
 namespace Galnedex
@@ -63,7 +62,7 @@ namespace Galnedex
                 string p = null;
                 var asf = new Asf();
                 // A missing or unreadable ASF.json leaves Key null and the report is still built.
-                try { var dd = Json.Obj(File.ReadAllText(Path.Combine(Cfg.Home, "config", "ASF.json"))); asf.Key = dd.ContainsKey("IPCPassword") ? Convert.ToString(dd["IPCPassword"]) : null; } catch { }
+                try { var asfConfig = Json.Obj(File.ReadAllText(Path.Combine(Cfg.Home, "config", "ASF.json"))); asf.Key = asfConfig.ContainsKey("IPCPassword") ? Convert.ToString(asfConfig["IPCPassword"]) : null; } catch { }
                 try
                 {
                     p = Report.Make(asf, null);
@@ -80,7 +79,7 @@ namespace Galnedex
                 int me = Process.GetCurrentProcess().Id;
                 // Wait up to 40 × 500 ms = 20 s for the other instance to react to the quit event
                 // before killing whatever is left.
-                for (int i = 0; i < 40 && Ours("Galnedex").Any(p => p.Id != me); i++) System.Threading.Thread.Sleep(500);
+                for (int i = 0; i < 40 && Ours("Galnedex").Any(p => p.Id != me); i++) Thread.Sleep(500);
                 foreach (var p in Ours("Galnedex")) if (p.Id != me) { try { p.Kill(); } catch { } }
                 foreach (var p in Ours("ArchiSteamFarm")) { try { p.Kill(); } catch { } }
                 Edge.CloseOurs();
@@ -110,12 +109,12 @@ namespace Galnedex
             var app = new TrayApp(!argSet.Contains("--tray"), argSet.Contains("--after-update") ? "1" : null);
             new Thread(() =>
             {
-                var hs = new System.Threading.WaitHandle[] { openEv, quitEv };
+                var hs = new WaitHandle[] { openEv, quitEv };
                 while (true)
                 {
                     // Index 0 is the open event and 1 the quit event; the loop ends only on quit,
                     // which then closes the tray app.
-                    int i = System.Threading.WaitHandle.WaitAny(hs);
+                    int i = WaitHandle.WaitAny(hs);
                     if (i == 0) app.OpenWindow();   // otra ventana: enseña la nuestra
                     else break;
                 }
