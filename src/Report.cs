@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -51,7 +50,7 @@ namespace Galnedex {
                 // The port only counts as taken by another program while our own engine is not
                 // running, otherwise our process would report itself.
                 line("puerto " + 12424 + " ocupado por otro: " + (!asf.Running && asf.PortTakenByOther()));
-                try { line("asf " + Strip(asf.Api("GET", "/Api/ASF", null), 1500)); } catch (Exception e) { line("api ASF: " + e.Message); }
+                try { line("asf " + Truncate(asf.Api("GET", "/Api/ASF", null), 1500)); } catch (Exception e) { line("api ASF: " + e.Message); }
                 try {
                     var bot = Json.Obj(asf.Api("GET", "/Api/Bot/Galnedex", null));
                     var r = Json.Get(bot, "Result", "Galnedex") as Dictionary<string, object>;
@@ -87,8 +86,8 @@ namespace Galnedex {
                     // the PC clock is ahead, e.g. local 1000 s minus server 990 s gives 10 s.
                     var m = Regex.Match(body, "\"servertime\"\\s*:\\s*(\\d+)");
                     if (m.Success) {
-                        var st = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds - long.Parse(m.Groups[1].Value);
-                        skew = "  reloj del PC desfasado " + st + " s";
+                        var skewSeconds = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds - long.Parse(m.Groups[1].Value);
+                        skew = "  reloj del PC desfasado " + skewSeconds + " s";
                     }
                     line(url + "  HTTP " + code + "  " + sw.ElapsedMilliseconds + " ms" + skew);
                 } catch (Exception e) { line(url + "  FALLO " + e.Message + "  " + sw.ElapsedMilliseconds + " ms"); }
@@ -162,7 +161,7 @@ namespace Galnedex {
         /// <summary>
         /// Cuts by UTF-16 length, so a JSON body longer than max ends up truncated and invalid.
         /// </summary>
-        static string Strip(string s, int max) { return s.Length <= max ? s : s.Substring(0, max); }
+        static string Truncate(string s, int max) { return s.Length <= max ? s : s.Substring(0, max); }
 
         /// <summary>
         /// Only the first 16 hex characters of the hash are kept. Any failure gives "?" so the
