@@ -11,8 +11,9 @@ namespace Galnedex {
     /// The engine (ArchiSteamFarm): its config, its process under supervision and its IPC API.
     /// </summary>
     internal class Asf {
+        public const int Port = 12424;
         const int MaxRestarts = 3;
-        public readonly string Base = "http://127.0.0.1:" + 12424;
+        public readonly string Base = "http://127.0.0.1:" + Port;
         public string Key;
         public string LastError;
         public int Restarts;
@@ -84,7 +85,7 @@ namespace Galnedex {
 
         public bool PortTakenByOther() {
             try {
-                using (var c = new TcpClient()) return c.ConnectAsync("127.0.0.1", 12424).Wait(1000) && c.Connected;
+                using (var c = new TcpClient()) return c.ConnectAsync("127.0.0.1", Port).Wait(1000) && c.Connected;
             } catch { return false; }
         }
 

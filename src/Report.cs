@@ -49,7 +49,7 @@ namespace Galnedex {
                 line("proceso vivo " + asf.Running + "  reinicios " + asf.Restarts + "  ultimo error " + asf.LastError);
                 // The port only counts as taken by another program while our own engine is not
                 // running, otherwise our process would report itself.
-                line("puerto " + 12424 + " ocupado por otro: " + (!asf.Running && asf.PortTakenByOther()));
+                line("puerto " + Asf.Port + " ocupado por otro: " + (!asf.Running && asf.PortTakenByOther()));
                 try { line("asf " + Truncate(asf.Api("GET", "/Api/ASF", null), 1500)); } catch (Exception e) { line("api ASF: " + e.Message); }
                 try {
                     var bot = Json.Obj(asf.Api("GET", "/Api/Bot/Galnedex", null));

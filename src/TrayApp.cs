@@ -72,14 +72,14 @@ namespace Galnedex {
                 // The engine is never started while another program holds port 12424, because the
                 // panel would talk to that program instead.
                 if (asf.PortTakenByOther()) {
-                    asf.LastError = "puerto " + 12424 + " ocupado por otro programa";
+                    asf.LastError = "puerto " + Asf.Port + " ocupado por otro programa";
                     Log.W(asf.LastError);
                     Toast("Otro programa está usando el puerto de Galnedex. Reinicia el PC y vuelve a abrirla.");
                     return;
                 }
                 asf.WriteConfig();
                 asf.Start();
-                // Waits up to 120 for the engine to report healthy. Startup continues even on
+                // Waits up to 120 s for the engine to report healthy. Startup continues even on
                 // failure, so the window and toasts still appear.
                 bool ok = asf.WaitHealthy(120);
                 Log.W("asf healthy " + ok);
