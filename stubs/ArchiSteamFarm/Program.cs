@@ -31,7 +31,7 @@ static class Program {
             var c = l.GetContext();
             bool exit = false;
             try { exit = Handle(c, key as string); } catch (Exception e) { Log("error " + e.Message); }
-            if (exit) { Log("exit requested"); l.Stop(); return 0; }
+            if (exit) { Log("exit requested"); l.Stop(); Environment.Exit(0); }
         }
     }
 
