@@ -40,7 +40,7 @@ namespace Galnedex.Tests {
 
         [Fact]
         public void Port_held_by_another_program_is_seen() {
-            var other = new TcpListener(IPAddress.Loopback, 12424);
+            var other = new TcpListener(IPAddress.Loopback, Asf.Port);
             other.Start();
             try { Assert.True(new Asf().PortTakenByOther()); } finally { other.Stop(); }
             Assert.False(new Asf().PortTakenByOther());
